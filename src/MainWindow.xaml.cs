@@ -1888,6 +1888,8 @@ public partial class MainWindow : Window
         // Patch notes start without being awaited, so they load at the same time as the first-run
         // screen or the update check.
         _ = InitializePatchNotesAsync(_activeGame, selectionVersion);
+        _ = RefreshBannersAsync();
+        _bannerRefreshTimer.Start();
         // On first run the update check waits until the user confirms a folder in the first-run
         // overlay.
         if (!_settings.FirstRunCompleted)
