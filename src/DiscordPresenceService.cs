@@ -30,7 +30,6 @@ internal sealed class DiscordPresenceService : IDisposable
             return;
         _client = new DiscordRpcClient(ApplicationId);
         _client.Initialize();
-        Publish();
     }
 
     public void SetGame(string game)

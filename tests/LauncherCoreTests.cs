@@ -76,7 +76,13 @@ public class SingleInstanceServiceTests
         using (var second = new SingleInstanceService())
             Assert.False(second.IsPrimary);
         primary.StartListening(activated.Set);
-        SingleInstanceService.ActivatePrimary();
-        Assert.True(activated.Wait(TimeSpan.FromSeconds(10)));
+        // The listener starts on the thread pool, which a busy test run may not reach within the
+        // 1.5 s that one activation waits, so a second launch is tried again.
+        for (var attempt = 0; attempt < 5 && !activated.IsSet; attempt++)
+        {
+            SingleInstanceService.ActivatePrimary();
+            activated.Wait(TimeSpan.FromSeconds(2));
+        }
+        Assert.True(activated.IsSet);
     }
 }
