@@ -5,7 +5,9 @@ namespace DraveLix.Wpf;
 /// <summary>Shows the selected game and what the launcher is doing as the player's Discord presence.</summary>
 internal sealed class DiscordPresenceService : IDisposable
 {
-    /// <summary>The application registered for the launcher in Discord's developer portal.</summary>
+    /// <summary>
+    /// The launcher's application in Discord's developer portal; a placeholder until it is registered.
+    /// </summary>
     private const string ApplicationId = "1300000000000000000";
     private DiscordRpcClient? _client;
     private bool _enabled = true;
