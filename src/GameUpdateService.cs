@@ -345,6 +345,8 @@ public sealed class GameUpdateService
                         progress?.Report(new DownloadProgress(file.Path, index + 1, files.Count, downloaded, totalBytes, transferred));
                     }, cancellationToken);
                 }
+                else
+                    Interlocked.Add(ref downloadedTotal, file.Size - GetResumableLength(target, file.Size));
                 filesToDownload.Add(file);
             }
             catch (Exception error) when (IsOptionalExtraFile(file) && error is not OperationCanceledException)

@@ -703,6 +703,7 @@ public partial class MainWindow : Window
         {
             LauncherLog.Info($"Patch notes carregadas: {PatchNotesWebView.Source}");
             PatchNotesHost.Opacity = 1;
+            PatchNotesWebView.Visibility = Visibility.Visible;
             PatchNotesFallback.Visibility = Visibility.Collapsed;
         }
         else

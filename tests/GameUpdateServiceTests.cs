@@ -91,11 +91,12 @@ public class GameUpdateServiceTests
     }
 
     [Fact]
-    public async Task PartialDownloadIsResumedThroughARangeRequest()
+    public async Task PartialDownloadIsResumedThroughARangeRequestAndFinishedFilesCountTowardTheTotal()
     {
         var bytes = UpdateServerSite.RandomBytes(10_000);
-        var manifest = UpdateServerSite.Manifest(_site.Publish("big.bin", bytes));
-        Directory.CreateDirectory(_site.InstallDirectory);
+        var finished = UpdateServerSite.RandomBytes(2000);
+        var manifest = UpdateServerSite.Manifest(_site.Publish("done.bin", finished), _site.Publish("big.bin", bytes));
+        File.WriteAllBytes(_site.Installed("done.bin"), finished);
         File.WriteAllBytes(_site.Installed("big.bin.part"), bytes[..4000]);
         var reports = new List<DownloadProgress>();
 
@@ -103,7 +104,8 @@ public class GameUpdateServiceTests
 
         Assert.Equal(bytes, File.ReadAllBytes(_site.Installed("big.bin")));
         Assert.Equal(6000, reports[^1].TransferredThisSessionBytes);
-        Assert.Equal(10_000, reports[^1].DownloadedBytes);
+        Assert.Equal(12_000, reports[^1].DownloadedBytes);
+        Assert.Equal(12_000, reports[^1].TotalBytes);
     }
 
     [Fact]
