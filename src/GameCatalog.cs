@@ -158,10 +158,10 @@ public static class GameCatalog
             // directory.
             if (string.IsNullOrWhiteSpace(oblarex.InstallDirectory) ||
                 string.Equals(
-                    Path.GetFullPath(oblarex.InstallDirectory),
+                    Path.GetFullPath(oblarex.InstallDirectory, launcherDirectory),
                     Path.GetFullPath(oldDefaultPath),
                     StringComparison.OrdinalIgnoreCase) ||
-                IsUnsafeInstallDirectory(oblarex.InstallDirectory, launcherDirectory))
+                IsUnsafeInstallDirectory(Path.GetFullPath(oblarex.InstallDirectory, launcherDirectory), launcherDirectory))
             {
                 oblarex.InstallDirectory = GetDefaultInstallDirectory(oblarex);
                 changed = true;

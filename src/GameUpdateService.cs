@@ -149,7 +149,7 @@ public sealed class GameUpdateService
                     ? corrupted
                     : throw new InvalidDataException("O manifesto local está vazio.");
             }
-            catch (Exception error) when (error is IOException or JsonException or UnauthorizedAccessException)
+            catch (Exception error) when (error is IOException or JsonException or UnauthorizedAccessException or InvalidDataException)
             {
                 lastError = error;
                 // O instalador pode replicar o manifesto enquanto o launcher lê. Tentativas curtas
@@ -491,6 +491,8 @@ public sealed class GameUpdateService
             {
                 // Nesse caminho todo o download testado foi adotado pelo arquivo final; evita somar os bytes da
                 // sessão atual duas vezes com o trabalho da sessão anterior.
+                // A read-only target makes File.Move fail here too, so that flag is cleared first.
+                if (File.Exists(target)) File.SetAttributes(target, File.GetAttributes(target) & ~FileAttributes.ReadOnly);
                 File.Move(temporaryTarget, target, true);
                 reportBytes(0, 0);
                 return;

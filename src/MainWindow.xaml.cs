@@ -478,14 +478,6 @@ public partial class MainWindow : Window
                     null,
                     webViewData);
                 await PatchNotesWebView.EnsureCoreWebView2Async(environment);
-                // EnsureCoreWebView2Async can take a while on first use, so the selection is
-                // checked again before the handlers are wired. On a mismatch
-                // _patchNotesInitialized stays false, and the next call creates the environment
-                // again.
-                if (selectionVersion != _gameSelectionVersion || !ReferenceEquals(profile, _activeGame))
-                {
-                    return;
-                }
                 LauncherLog.Info("WebView2 inicializado; abrindo patch notes.");
                 var settings = PatchNotesWebView.CoreWebView2.Settings;
                 settings.AreDefaultContextMenusEnabled = false;
@@ -497,6 +489,13 @@ public partial class MainWindow : Window
                 PatchNotesWebView.CoreWebView2.NavigationStarting += PatchNotes_NavigationStarting;
                 PatchNotesWebView.CoreWebView2.NavigationCompleted += PatchNotes_NavigationCompleted;
                 _patchNotesInitialized = true;
+                // EnsureCoreWebView2Async can take a while on first use, so the selection is
+                // checked again. The control is set up and flagged first either way, since it
+                // accepts only one environment and the next call must not create another.
+                if (selectionVersion != _gameSelectionVersion || !ReferenceEquals(profile, _activeGame))
+                {
+                    return;
+                }
             }
 
             var latestPatchNotes = await ResolveLatestPatchNotesUrlAsync(profile);
@@ -706,7 +705,9 @@ public partial class MainWindow : Window
             PatchNotesWebView.Visibility = Visibility.Visible;
             PatchNotesFallback.Visibility = Visibility.Collapsed;
         }
-        else
+        // A cancelled navigation, such as an outside link sent to the system browser, leaves a
+        // page that is already shown in place.
+        else if (e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled || PatchNotesHost.Opacity == 0)
         {
             PatchNotesWebView.Visibility = Visibility.Collapsed;
             LauncherLog.Error("Navegação das patch notes", new InvalidOperationException($"WebView2: {e.WebErrorStatus}"));

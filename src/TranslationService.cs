@@ -49,6 +49,9 @@ public sealed class TranslationService
                 {
                     WinPckInterop.ExtractElementConfig(packPath, tempRoot);
                     var configPath = Path.Combine(tempRoot, "element_client.cfg");
+                    // As in SetClientLanguageInPckAsync, the cfg may come out under element\.
+                    if (!File.Exists(configPath))
+                        configPath = Path.Combine(tempRoot, "element", "element_client.cfg");
                     // Code page 936 needs the CodePages provider registered under .NET;
                     // registering more than once is harmless.
                     Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -174,11 +177,14 @@ public sealed class TranslationService
 
             var verifyRoot = Path.Combine(workDirectory, "check");
             Directory.CreateDirectory(verifyRoot);
-            // The pack is re-extracted to confirm the write landed. The check expects exactly
-            // "language = xx-XX" with single spaces.
+            // The pack is re-extracted to confirm the write landed: its first language line must
+            // now hold the chosen language, whatever the spacing around "=".
             WinPckInterop.ExtractElementConfig(pckPath, verifyRoot);
-            var verifyContent = await File.ReadAllTextAsync(Path.Combine(verifyRoot, "element_client.cfg"), encoding, cancellationToken);
-            if (!verifyContent.Contains("language = " + language, StringComparison.OrdinalIgnoreCase))
+            var verifyPath = Path.Combine(verifyRoot, "element_client.cfg");
+            if (!File.Exists(verifyPath))
+                verifyPath = Path.Combine(verifyRoot, "element", "element_client.cfg");
+            var verifyContent = await File.ReadAllTextAsync(verifyPath, encoding, cancellationToken);
+            if (!string.Equals(expression.Match(verifyContent).Groups[2].Value, language, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("O idioma gravado em configs.pck não corresponde ao idioma escolhido.");
 
             var stateDirectory = Path.Combine(gameDirectory, StateDirectoryName);
@@ -224,40 +230,51 @@ public sealed class TranslationService
         if (files.Count == 0)
             throw new InvalidDataException("A pasta do pacote de tradução está vazia.");
 
+        // A translation already in place is removed first, so the backups below are taken from
+        // the original files and not from that translation.
+        if (IsInstalled(gameDirectory))
+            await RemoveAsync(gameDirectory, cancellationToken);
+
         var stateDirectory = Path.Combine(gameDirectory, StateDirectoryName);
         var backupDirectory = Path.Combine(stateDirectory, BackupDirectoryName);
         Directory.CreateDirectory(stateDirectory);
         Directory.CreateDirectory(backupDirectory);
         var state = new TranslationState { Language = language };
 
-        foreach (var source in files)
+        try
         {
-            cancellationToken.ThrowIfCancellationRequested();
-            var relative = Path.GetRelativePath(packageDirectory, source);
-            var destination = SafeCombine(gameDirectory, relative);
-            var backup = SafeCombine(backupDirectory, relative);
-            Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
-            // Only files that existed before the install get backed up. Reinstalling over an
-            // installed translation overwrites these backups with the translated files.
-            var hadOriginal = File.Exists(destination);
-            if (hadOriginal)
+            foreach (var source in files)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(backup)!);
-                File.Copy(destination, backup, true);
+                cancellationToken.ThrowIfCancellationRequested();
+                var relative = Path.GetRelativePath(packageDirectory, source);
+                var destination = SafeCombine(gameDirectory, relative);
+                var backup = SafeCombine(backupDirectory, relative);
+                Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+                // Only files that existed before the install get backed up.
+                var hadOriginal = File.Exists(destination);
+                if (hadOriginal)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(backup)!);
+                    File.Copy(destination, backup, true);
+                }
+
+                // Paths are stored with '/' so the state file stays the same across separators;
+                // SafeCombine converts them back. The file is recorded before it is overwritten, so
+                // a copy that fails midway can still be undone.
+                state.Files.Add(new TranslationFile(relative.Replace('\\', '/'), hadOriginal));
+                File.Copy(source, destination, true);
             }
-
-            File.Copy(source, destination, true);
-            // Paths are stored with '/' so the state file stays the same across separators;
-            // SafeCombine converts them back.
-            state.Files.Add(new TranslationFile(relative.Replace('\\', '/'), hadOriginal));
         }
-
-        // The state file is written last. If the install fails partway, IsInstalled stays false
-        // and no record exists of the files already copied.
-        await File.WriteAllTextAsync(StatePath(gameDirectory), JsonSerializer.Serialize(state, new JsonSerializerOptions
+        finally
         {
-            WriteIndented = true
-        }), cancellationToken);
+            // The state file is written even when the install stops partway, so that RemoveAsync
+            // can restore the files already overwritten.
+            if (state.Files.Count > 0)
+                await File.WriteAllTextAsync(StatePath(gameDirectory), JsonSerializer.Serialize(state, new JsonSerializerOptions
+                {
+                    WriteIndented = true
+                }), CancellationToken.None);
+        }
 
         return state.Files.Count;
     }

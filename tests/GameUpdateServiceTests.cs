@@ -134,6 +134,13 @@ public class GameUpdateServiceTests
     }
 
     [Fact]
+    public void LocalManifestWithoutFilesReadsAsMissing()
+    {
+        File.WriteAllText(Path.Combine(_site.DataDirectory, "manifest.json"), """{"FileCount":0,"Files":[]}""");
+        Assert.Null(GameUpdateService.LoadLocalManifest(_site.DataDirectory));
+    }
+
+    [Fact]
     public async Task FailingOptionalFileIsSkippedAndLeftOutOfTheLocalManifest()
     {
         var manifest = UpdateServerSite.Manifest(_site.Publish("a.bin", [1, 2, 3]), _site.Describe("es/extra.bin", [4, 5]));

@@ -66,6 +66,16 @@ public class TranslationServiceTests
     }
 
     [Fact]
+    public async Task LanguageLineWithoutSpacesIsRewrittenAndVerified()
+    {
+        MakeGame("language=en-US\n", "pt-BR");
+
+        await _translation.SetClientLanguageInPckAsync(_game, "pt-BR");
+
+        Assert.Equal("language=pt-BR\n", ReadPackConfig());
+    }
+
+    [Fact]
     public async Task LanguageWithoutItsLangFileFailsBeforeConfigsPckIsTouched()
     {
         MakeGame(Config, "pt-BR");
@@ -128,5 +138,46 @@ public class TranslationServiceTests
         Assert.False(File.Exists(added));
         Assert.False(_translation.IsInstalled(_game));
         await Assert.ThrowsAsync<ArgumentException>(() => _translation.InstallAsync(_game, "DE"));
+    }
+
+    /// <summary>A file of a translation package; returns where it lands in the game folder.</summary>
+    private string Package(string language, string path, string text)
+    {
+        var file = Path.Combine(_translation.PackageDirectory(_game, language), path);
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, text);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_game, path))!);
+        return Path.Combine(_game, path);
+    }
+
+    [Fact]
+    public async Task InstallingOverAnotherTranslationKeepsTheOriginalsForRemoval()
+    {
+        var original = Package("pt-BR", "data/text.txt", "traduzido");
+        Package("es-ES", "data/text.txt", "traducido");
+        File.WriteAllText(original, "original");
+
+        await _translation.InstallAsync(_game, "PT");
+        await _translation.InstallAsync(_game, "ES");
+        Assert.Equal("traducido", File.ReadAllText(original));
+
+        await _translation.RemoveAsync(_game);
+        Assert.Equal("original", File.ReadAllText(original));
+    }
+
+    [Fact]
+    public async Task InstallThatFailsPartwayCanStillBeRemoved()
+    {
+        // Files are listed before subfolders, so text.txt is overwritten before the copy onto the
+        // folder that stands where data/blocked.txt belongs fails.
+        var original = Package("pt-BR", "text.txt", "traduzido");
+        Directory.CreateDirectory(Package("pt-BR", "data/blocked.txt", "traduzido"));
+        File.WriteAllText(original, "original");
+
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _translation.InstallAsync(_game, "PT"));
+        Assert.Equal("traduzido", File.ReadAllText(original));
+
+        await _translation.RemoveAsync(_game);
+        Assert.Equal("original", File.ReadAllText(original));
     }
 }
