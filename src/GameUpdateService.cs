@@ -145,8 +145,8 @@ public sealed class GameUpdateService
                 using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
                 // A manifest with no files is treated like a read failure, so it is retried and
                 // finally yields null.
-                return JsonSerializer.Deserialize<GameManifest>(stream) is { Files.Count: > 0 } corrupted
-                    ? corrupted
+                return JsonSerializer.Deserialize<GameManifest>(stream) is { Files.Count: > 0 } manifest
+                    ? manifest
                     : throw new InvalidDataException("O manifesto local está vazio.");
             }
             catch (Exception error) when (error is IOException or JsonException or UnauthorizedAccessException or InvalidDataException)
