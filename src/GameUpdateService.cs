@@ -315,7 +315,7 @@ public sealed class GameUpdateService
         // `files` tem todo o trabalho prévio de verificação local. Partes anteriores também são
         // reinspecionadas aqui para a barra mostrar o progresso real na nova conexão, inclusive
         // quando uma faixa válida chegar exatamente à borda do arquivo.
-        var filesToDownload = new List<ManifestFile>(files.Count);
+        var appliedFiles = new List<ManifestFile>(files.Count);
         var skippedOptionalFiles = new List<(ManifestFile File, Exception Error)>();
         var totalBytes = files.Sum(x => x.Size);
         // Starting the counter from existing part lengths makes the bar reflect resumed bytes;
@@ -347,7 +347,7 @@ public sealed class GameUpdateService
                 }
                 else
                     Interlocked.Add(ref downloadedTotal, file.Size - GetResumableLength(target, file.Size));
-                filesToDownload.Add(file);
+                appliedFiles.Add(file);
             }
             catch (Exception error) when (IsOptionalExtraFile(file) && error is not OperationCanceledException)
             {
@@ -381,7 +381,7 @@ public sealed class GameUpdateService
         // Todos os downloads já foram validados pelo SHA-256 do manifesto. Gravar esse fato
         // evita hashear o mesmo resultado na inicialização seguinte.
         var verificationCache = FileVerificationCache.Load(installDirectory);
-        foreach (var file in filesToDownload)
+        foreach (var file in appliedFiles)
         {
             var target = GetSafeTargetPath(installDirectory, file.Path);
             var info = new FileInfo(target);
@@ -484,10 +484,10 @@ public sealed class GameUpdateService
         // Valida a parte sem baixá-la de novo; qualquer divergência volta para a rota normal sem resumo.
         if (File.Exists(temporaryTarget) && existingPartialBytes == file.Size)
         {
-            string tailHash;
-            await using (var tailStream = File.OpenRead(temporaryTarget))
-                tailHash = Convert.ToHexString(await SHA256.HashDataAsync(tailStream, cancellationToken));
-            if (string.Equals(tailHash, file.Sha256, StringComparison.OrdinalIgnoreCase))
+            string partHash;
+            await using (var partStream = File.OpenRead(temporaryTarget))
+                partHash = Convert.ToHexString(await SHA256.HashDataAsync(partStream, cancellationToken));
+            if (string.Equals(partHash, file.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 // Nesse caminho todo o download testado foi adotado pelo arquivo final; evita somar os bytes da
                 // sessão atual duas vezes com o trabalho da sessão anterior.
