@@ -590,7 +590,6 @@ public sealed class GameUpdateService
             await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
             await using var destination = new FileStream(temporaryTarget, existingPartialBytes == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.None, 128 * 1024, useAsync: true);
             var buffer = new byte[128 * 1024];
-            long copied = existingPartialBytes;
             var sessionStopwatch = Stopwatch.StartNew();
             long sessionCopied = 0;
             int read;
@@ -598,7 +597,6 @@ public sealed class GameUpdateService
             while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
             {
                 await destination.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
-                copied += read;
                 sessionCopied += read;
                 reportBytes(read, read);
 
