@@ -117,11 +117,11 @@ internal sealed class LauncherUpdateService
 
     public static void StartReplacement(string downloadedExe, string installedExe)
     {
-        var livePrograms = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+        var programFiles = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
         // An install under Program Files needs administrator rights to overwrite, so only then is
         // the shell used with the "runas" verb; elsewhere the updater starts directly without a
         // UAC prompt.
-        var requiresElevation = Path.GetFullPath(installedExe).StartsWith(livePrograms, StringComparison.OrdinalIgnoreCase);
+        var requiresElevation = Path.GetFullPath(installedExe).StartsWith(programFiles, StringComparison.OrdinalIgnoreCase);
         var startInfo = new System.Diagnostics.ProcessStartInfo(downloadedExe)
         {
             WorkingDirectory = Path.GetDirectoryName(installedExe),
