@@ -142,12 +142,12 @@ public partial class MainWindow : Window
     private bool IsExistingGameDirectory(string directory)
     {
         var gameExecutable = Path.Combine(directory, _activeGame.Executable.Replace('/', Path.DirectorySeparatorChar));
-        var requiredLauncher = string.IsNullOrWhiteSpace(_activeGame.RequiredExecutable)
+        var requiredExecutable = string.IsNullOrWhiteSpace(_activeGame.RequiredExecutable)
             ? null
             : Path.Combine(directory, _activeGame.RequiredExecutable.Replace('/', Path.DirectorySeparatorChar));
         // A folder counts as an install when the game executable or the required executable is
         // present. The LaunchGame check requires both.
-        return File.Exists(gameExecutable) || requiredLauncher is not null && File.Exists(requiredLauncher);
+        return File.Exists(gameExecutable) || requiredExecutable is not null && File.Exists(requiredExecutable);
     }
 
     private void ShowFirstRun()
@@ -1126,11 +1126,11 @@ public partial class MainWindow : Window
     private void LaunchGame()
     {
         var executable = Path.Combine(GameDirectory, _activeGame.Executable.Replace('/', Path.DirectorySeparatorChar));
-        var requiredLauncher = string.IsNullOrWhiteSpace(_activeGame.RequiredExecutable)
+        var requiredExecutable = string.IsNullOrWhiteSpace(_activeGame.RequiredExecutable)
             ? null
             : Path.Combine(GameDirectory, _activeGame.RequiredExecutable.Replace('/', Path.DirectorySeparatorChar));
         // The required executable is checked only when the profile names one.
-        if (!File.Exists(executable) || requiredLauncher is not null && !File.Exists(requiredLauncher))
+        if (!File.Exists(executable) || requiredExecutable is not null && !File.Exists(requiredExecutable))
         {
             GameStatusText.Text = "Cliente incompleto. Use REPARAR JOGO nas configurações.";
             MessageBox.Show("O executável de " + _activeGame.Name + " não foi encontrado. Use REPARAR JOGO nas configurações.", LauncherName, MessageBoxButton.OK, MessageBoxImage.Warning);
