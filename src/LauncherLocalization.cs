@@ -135,7 +135,7 @@ public sealed class LauncherLocalizationService
         foreach (var item in Texts)
             Application.Current.Resources[item.Key] = item.Value[index];
         // Only the UI culture changes; number and date formatting still follow CurrentCulture.
-        System.Globalization.CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo(CurrentCode);
+        CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo(CurrentCode);
     }
 
     /// <summary>

@@ -16,13 +16,13 @@ internal sealed class LauncherUpdateService
         // Version.TryParse leaves unset Build and Revision at -1, so "1.2" would compare below
         // "1.2.0"; clamping to 0 makes both compare equal and avoids offering an update that
         // changes nothing.
-        System.Version Normalize(System.Version version) => new(
+        Version Normalize(Version version) => new(
             version.Major,
             version.Minor,
             Math.Max(0, version.Build),
             Math.Max(0, version.Revision));
-        if (!System.Version.TryParse(release.Version, out var latest)) return false;
-        var current = typeof(App).Assembly.GetName().Version ?? new System.Version(0, 0);
+        if (!Version.TryParse(release.Version, out var latest)) return false;
+        var current = typeof(App).Assembly.GetName().Version ?? new Version(0, 0);
         return Normalize(latest) > Normalize(current);
     }
 

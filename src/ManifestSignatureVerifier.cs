@@ -11,7 +11,7 @@ internal static class ManifestSignatureVerifier
     {
         // The public key is read from an embedded WPF resource, so a key file dropped next to the
         // executable has no effect.
-        var key = Application.GetResourceStream(new System.Uri("pack://application:,,,/Assets/Security/manifest-public.pem", System.UriKind.Absolute))
+        var key = Application.GetResourceStream(new Uri("pack://application:,,,/Assets/Security/manifest-public.pem", UriKind.Absolute))
             ?? throw new InvalidDataException("Chave pública do manifesto não encontrada.");
 
         using var reader = new StreamReader(key.Stream);

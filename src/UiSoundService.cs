@@ -54,7 +54,7 @@ internal static class UiSoundService
             if (Players.TryGetValue(sound, out var player))
                 return player;
 
-            var resource = System.Windows.Application.GetResourceStream(new System.Uri("pack://application:,,,/Assets/CollapseReference/Sounds/" + sound + ".wav", System.UriKind.Absolute))
+            var resource = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Assets/CollapseReference/Sounds/" + sound + ".wav", UriKind.Absolute))
                 ?? throw new FileNotFoundException("Som da interface não encontrado: " + sound + ".wav");
 
             using (resource.Stream)
